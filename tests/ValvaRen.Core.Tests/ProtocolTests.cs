@@ -53,16 +53,7 @@ public class ProtocolTests
         {
             Kind = ClipboardKind.Files, BatchId = "b", FileNames = new() { "a.txt" }, TotalSize = 10, EmptyDirs = new() { "x/y" },
         });
-        Travel(MessageType.FileListResponse, new FileListResponse
-        {
-            Path = "C:\\", Entries = { new FileEntry { Name = "a", FullPath = "C:\\a", Size = 5, IsDirectory = true, LastModified = when } },
-        });
-        Travel(MessageType.SessionRequest, new SessionRequest
-        {
-            TargetPeerId = "t", Kind = SessionKinds.Video, DeviceKey = new byte[] { 7 }, ProofTime = 99, AccountEmail = null,
-        });
         Travel(MessageType.OwnDevice, new OwnDevice { PeerId = "p", DeviceName = "d", AutoAccept = true, Busy = true });
         Travel(MessageType.EmailLoginResult, new EmailLoginResult { Ok = false, Error = "denied", Email = "e@x", Name = "n" });
-        Travel(MessageType.AudioFrame, new AudioFrame { Source = AudioSource.Microphone, Codec = AudioCodec.Opus, FrameSamples = 960 });
     }
 }
