@@ -165,7 +165,7 @@ public class SecurityTests : IDisposable
         Assert.Null(host.PeerDeviceKey);
 
         var packet = host.Seal(MessageType.FileChunk, new byte[] { 9, 9 });
-        var tampered = (byte[])host.Seal(MessageType.FileChunk, new byte[] { 9, 9 }).Clone();
+        var tampered = host.Seal(MessageType.FileChunk, new byte[] { 9, 9 });
         tampered[10] ^= 1;
 
         Assert.False(host.TryOpen(packet, out var type, out _));
