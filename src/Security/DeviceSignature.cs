@@ -38,11 +38,11 @@ public static class DeviceSignature
         if (publicKey is not { Length: > 0 and < 512 }
             || proof is not { Length: > 0 and < 512 })
             return false;
-        // Una prova vecchia non vale.
-        var age = DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(time);
-        if (age.Duration() > MaxAge) return false;
         try
         {
+            // Una prova vecchia non vale.
+            var age = DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(time);
+            if (age.Duration() > MaxAge) return false;
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportSubjectPublicKeyInfo(publicKey, out _);
             return ecdsa.KeySize == 256
@@ -72,9 +72,12 @@ public static class DeviceSignature
     {
         if (publicKey is not { Length: > 0 and < 512 } || proof is not { Length: > 0 and < 512 }) return false;
         if (String.IsNullOrWhiteSpace(messageId)) return false;
-        var age = DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(time);
-        if (age.Duration() > MaxAge) return false;
-        try { using var ecdsa = ECDsa.Create(); ecdsa.ImportSubjectPublicKeyInfo(publicKey, out _); return ecdsa.KeySize == 256 && ecdsa.VerifyData(DirectChatPayload(fromPeerId, myPeerId, messageId, text, time), proof, HashAlgorithmName.SHA256); }
+        try
+        {
+            var age = DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(time);
+            if (age.Duration() > MaxAge) return false;
+            using var ecdsa = ECDsa.Create(); ecdsa.ImportSubjectPublicKeyInfo(publicKey, out _); return ecdsa.KeySize == 256 && ecdsa.VerifyData(DirectChatPayload(fromPeerId, myPeerId, messageId, text, time), proof, HashAlgorithmName.SHA256);
+        }
         catch { return false; }
     }
 

@@ -66,6 +66,7 @@ public class SecurityTests : IDisposable
         Assert.False(DeviceSignature.Verify(other.ExportSubjectPublicKeyInfo(), proof, "123456789", time));
         Assert.False(DeviceSignature.Verify(new byte[] { 1, 2, 3 }, proof, "123456789", time));
         Assert.False(DeviceSignature.Verify(publicKey, Array.Empty<byte>(), "123456789", time));
+        Assert.False(DeviceSignature.Verify(publicKey, proof, "123456789", long.MaxValue));
 
         var stale = time - 180;
         var staleProof = device.SignData(Encoding.UTF8.GetBytes($"valvaren-device-request|v1|123456789|{stale}"), HashAlgorithmName.SHA256);
@@ -86,6 +87,7 @@ public class SecurityTests : IDisposable
         Assert.False(DeviceSignature.VerifyDirectChat(publicKey, proof, "111222333", "444555666", "m1", "ciao!", time));
         Assert.False(DeviceSignature.VerifyDirectChat(publicKey, proof, "111222333", "444555666", " ", "ciao", time));
         Assert.False(DeviceSignature.VerifyDirectChat(publicKey, proof, "111222333", "444555666", "m1", "ciao", time - 180));
+        Assert.False(DeviceSignature.VerifyDirectChat(publicKey, proof, "111222333", "444555666", "m1", "ciao", long.MinValue));
     }
 
     [Fact]
