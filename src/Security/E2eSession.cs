@@ -181,23 +181,23 @@ public sealed class E2eSession : IDisposable
             // Accettiamo solo chiavi a 256 bit.
             if (peer.KeySize != 256) return false;
             var prk = _ecdh.DeriveKeyFromHash(peer.PublicKey, HashAlgorithmName.SHA256);
-            var tBytes = Encoding.UTF8.GetBytes(_sessionId);
+            var sessionIdBytes = Encoding.UTF8.GetBytes(_sessionId);
             // Cambiare qualunque elemento cambia chiave, AAD e codice vocale.
-            var transcript = SHA256.HashData(tBytes.Concat(hostKey).Concat(viewerKey).ToArray());
-            var out72 = HKDF.DeriveKey(HashAlgorithmName.SHA256, prk, 72, transcript, Info);
-            var hostToViewer = out72[..32];
-            var viewerToHost = out72[32..64];
-            var tag = BinaryPrimitives.ReadUInt64BigEndian(out72.AsSpan(64, 8)) % 100_000_000UL;
+            var transcript = SHA256.HashData(sessionIdBytes.Concat(hostKey).Concat(viewerKey).ToArray());
+            var keyMaterial = HKDF.DeriveKey(HashAlgorithmName.SHA256, prk, 72, transcript, Info);
+            var hostToViewer = keyMaterial[..32];
+            var viewerToHost = keyMaterial[32..64];
+            var tag = BinaryPrimitives.ReadUInt64BigEndian(keyMaterial.AsSpan(64, 8)) % 100_000_000UL;
             var codeV = tag.ToString("D8");
             lock (_sealLock) _sealer = new AesGcm(_isHost ? hostToViewer : viewerToHost, TagSize);
             lock (_openLock) _opener = new AesGcm(_isHost ? viewerToHost : hostToViewer, TagSize);
-            _sealAad = Aad(tBytes, (byte)(_isHost ? 0 : 1));
-            _openAad = Aad(tBytes, (byte)(_isHost ? 1 : 0));
+            _sealAad = Aad(sessionIdBytes, (byte)(_isHost ? 0 : 1));
+            _openAad = Aad(sessionIdBytes, (byte)(_isHost ? 1 : 0));
             _peerKey = peerKey;
             _transcript = transcript;
             SafetyCode = codeV[..4] + " " + codeV[4..];
             CryptographicOperations.ZeroMemory(prk);
-            CryptographicOperations.ZeroMemory(out72);
+            CryptographicOperations.ZeroMemory(keyMaterial);
             return true;
         }
         catch { return false; }
