@@ -102,11 +102,7 @@ public sealed class E2eSession : IDisposable
     /// alla transcript completa e al ruolo di chi firma, cosi'
     /// una chiave autentica non puo' essere rimontata su un'altra chiave effimera.
     /// </summary>
-    private E2eHello HostReveal()
-    {
-        var h = Hello(StepHostReveal, _myKey);
-        return Signed(h, "host");
-    }
+    private E2eHello HostReveal() => Signed(Hello(StepHostReveal, _myKey), "host");
 
     private E2eHello Signed(E2eHello h, string role)
     {
