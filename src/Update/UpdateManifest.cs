@@ -45,7 +45,7 @@ public sealed class UpdateManifest
     }
 
     /// <summary>Per lo strumento di pubblicazione.</summary>
-    public void Sign(System.Security.Cryptography.ECDsa privateKey)
+    public void Sign(ECDsa privateKey)
     {
         var sig = privateKey.SignData(
             Encoding.UTF8.GetBytes(SignedPayload()), HashAlgorithmName.SHA256);
